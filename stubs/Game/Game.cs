@@ -116,9 +116,29 @@ public class Inventory
         return Room(prefab.GetComponent<ItemDrop>().m_itemData) >= stack;
     }
 
-    // Fills the stacks of the same item up to their limit, then the first free cells.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool AddItem(ItemDrop.ItemData item)
+    {
+        return Add(item);
+    }
+
+    public bool AddItem(GameObject prefab, int amount)
+    {
+        return Add(Make(prefab, amount));
+    }
+
+    // Makes the named item from the catalog; null when it is no item or does not fit.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID,
+        string crafterName, bool pickedUp, bool isNew)
+    {
+        GameObject prefab = ObjectDB.instance?.GetItemPrefab(name);
+        ItemDrop.ItemData item = prefab == null ? null : Make(prefab, stack);
+        return item != null && Add(item) ? item : null;
+    }
+
+    // Fills the stacks of the same item up to their limit, then the first free cells.
+    private bool Add(ItemDrop.ItemData item)
     {
         if (Room(item) < item.m_stack)
         {
@@ -145,21 +165,6 @@ public class Inventory
         }
         Changed(false, false);
         return true;
-    }
-
-    public bool AddItem(GameObject prefab, int amount)
-    {
-        return AddItem(Make(prefab, amount));
-    }
-
-    // Makes the named item from the catalog; null when it is no item or does not fit.
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID,
-        string crafterName, bool pickedUp, bool isNew)
-    {
-        GameObject prefab = ObjectDB.instance?.GetItemPrefab(name);
-        ItemDrop.ItemData item = prefab == null ? null : Make(prefab, stack);
-        return item != null && AddItem(item) ? item : null;
     }
 
     private static ItemDrop.ItemData Make(GameObject prefab, int amount)
