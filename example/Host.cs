@@ -77,6 +77,8 @@ namespace Example
                     case "sync":
                         Setting(command, words);
                         break;
+                    case "":
+                        break;
                     case "spawn":
                         Player.OnSpawned();
                         break;
@@ -96,6 +98,10 @@ namespace Example
                         Console.WriteLine(Chest.GetInventory().AddItem(Prefab(words), Amount(words)) ? "Stored." : "No room.");
                         break;
                     case "data":
+                        if (words.Length < 3)
+                        {
+                            throw new FormatException("Usage: data KEY VALUE");
+                        }
                         Player.m_customData[words[1]] = string.Join(" ", words.Skip(2));
                         break;
                     case "copy":
@@ -119,7 +125,7 @@ namespace Example
                         break;
                 }
             }
-            catch (Exception exception) when (exception is FormatException || exception is IndexOutOfRangeException)
+            catch (FormatException exception)
             {
                 Console.WriteLine(exception.Message);
             }
