@@ -87,9 +87,9 @@ namespace BepInEx.Configuration
             return (ConfigEntry<T>)entry;
         }
 
-        internal void OnSettingChanged(ConfigEntryBase entry)
+        internal void OnSettingChanged()
         {
-            SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
+            SettingChanged?.Invoke(this, new SettingChangedEventArgs());
         }
     }
 
@@ -117,7 +117,7 @@ namespace BepInEx.Configuration
             {
                 if (Assign(value))
                 {
-                    file.OnSettingChanged(this);
+                    file.OnSettingChanged();
                 }
             }
         }
@@ -170,11 +170,5 @@ namespace BepInEx.Configuration
 
     public sealed class SettingChangedEventArgs : EventArgs
     {
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting)
-        {
-            ChangedSetting = changedSetting;
-        }
-
-        public ConfigEntryBase ChangedSetting { get; }
     }
 }
