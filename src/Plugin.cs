@@ -25,7 +25,7 @@ namespace WeightlessCoins
 {
     [BepInPlugin(PluginGUID, PluginName, PluginVersion)]
     [BepInDependency(Jotunn.Main.ModGuid)]
-    [BepInDependency(Purse.SlotOwner, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(Purse.SlotModGuid, BepInDependency.DependencyFlags.SoftDependency)]
     [NetworkCompatibility(CompatibilityLevel.ClientMustHaveMod, VersionStrictness.Minor)]
     public sealed class Plugin : BaseUnityPlugin
     {

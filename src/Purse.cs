@@ -29,7 +29,7 @@ namespace WeightlessCoins
         /// overload of AddItem.
         /// </summary>
         internal const string CoinPrefab = "Coins";
-        internal const string SlotOwner = "randyknapp.mods.equipmentandquickslots";
+        internal const string SlotModGuid = "randyknapp.mods.equipmentandquickslots";
 
         // The custom data key an earlier version kept its coin count under.
         private const string SlotId = "WeightlessCoinsPurse";
