@@ -31,13 +31,13 @@ namespace WeightlessCoins
         internal const string CoinPrefab = "Coins";
         internal const string SlotModGuid = "randyknapp.mods.equipmentandquickslots";
 
-        // The custom data key an earlier version kept its coin count under.
+        // The id of the purse slot in the slot mod.
         private const string SlotId = "WeightlessCoinsPurse";
         /// <summary>
         /// Passed to AddSlot as the owner, and the prefix of OldKey, the custom data key that
         /// GiveBack reads.
         /// </summary>
-        private const string PluginId = "local.valheim.weightlesscoins";
+        private const string PluginId = Plugin.PluginGUID;
         private const string OldKey = PluginId + ".purse";
 
         private static Type api;
